@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Text.Json;
+using System.Threading;
 using Xunit;
 
 namespace MultiLaunch.Tests
@@ -38,11 +40,23 @@ namespace MultiLaunch.Tests
                     Assert.False(wrong.Connect());
                     Assert.False(empty.Connect());
                     Assert.DoesNotContain("PingRequested", _events.ToArray()[2..]);
+
+                    // a client that goes away in the middle of a message leaves the launcher serving
+                    using (var dropped = new TcpClient("127.0.0.1", NetworkConstants.PORT))
+                    {
+                        var stream = dropped.GetStream();
+                        Assert.Equal(NetworkConstants.ACK, new BinaryReader(stream).ReadInt16());
+                        var writer = new BinaryWriter(stream);
+                        writer.Write(NetworkConstants.ACK);
+                        Thread.Sleep(100);
+                        writer.Write(NetworkConstants.MSG);
+                    }
+                    Assert.True(right.Connect());
                 }
             }
             finally
             {
-                TestLauncher.Stop(worker);
+                worker.Stop();
             }
         }
 
@@ -64,7 +78,7 @@ namespace MultiLaunch.Tests
             }
             finally
             {
-                TestLauncher.Stop(worker);
+                worker.Stop();
             }
         }
 
@@ -93,7 +107,7 @@ namespace MultiLaunch.Tests
             }
             finally
             {
-                TestLauncher.Stop(worker);
+                worker.Stop();
                 File.Delete(marker);
             }
         }

@@ -23,7 +23,7 @@ namespace MultiLaunch.Tests
             }
             finally
             {
-                TestLauncher.Stop(first);
+                first.Stop();
             }
 
             var second = TestLauncher.Start(saved.Last(), new List<LauncherSettings>());
@@ -34,7 +34,19 @@ namespace MultiLaunch.Tests
             }
             finally
             {
-                TestLauncher.Stop(second);
+                second.Stop();
+            }
+
+            // saved under another machine key, e.g. when another network interface came up first
+            var moved = new LauncherSettings { Token = new Crypt().EncryptString(token, "another key"), Executables = new List<Executable>() };
+            var third = TestLauncher.Start(moved, new List<LauncherSettings>());
+            try
+            {
+                Assert.False(string.IsNullOrWhiteSpace(third.Token));
+            }
+            finally
+            {
+                third.Stop();
             }
         }
 
@@ -63,7 +75,7 @@ namespace MultiLaunch.Tests
             }
             finally
             {
-                TestLauncher.Stop(worker);
+                worker.Stop();
             }
         }
 
@@ -86,7 +98,7 @@ namespace MultiLaunch.Tests
             }
             finally
             {
-                TestLauncher.Stop(worker);
+                worker.Stop();
             }
         }
 
@@ -99,7 +111,7 @@ namespace MultiLaunch.Tests
             {
                 var connected = desktop.Connect();
 
-                TestLauncher.Stop(worker);
+                worker.Stop();
 
                 Assert.True(connected);
                 Assert.Single(saved);

@@ -22,14 +22,6 @@ namespace MultiLaunch.Tests
             return worker;
         }
 
-        // NetworkConnection reads again only after it has answered; a stop in between makes
-        // that read throw on the closed stream and ends the process, so the answer is let settle.
-        public static void Stop(LauncherWorker worker)
-        {
-            Thread.Sleep(200);
-            worker.Stop();
-        }
-
         public static bool WaitUntil(Func<bool> condition)
         {
             for (var i = 0; i < 100; i++)

@@ -58,6 +58,7 @@ namespace MultiLaunch
                 return false;
             }
 
+            Dispose();
             _desktopTarget = GetTarget(IP);
             if (_desktopTarget == null)
             {

@@ -60,6 +60,11 @@ namespace MultiLaunch
                 Notifications = settings.Notifications;
             }
 
+            if (string.IsNullOrWhiteSpace(password)) // the saved token does not decrypt with this machine's key
+            {
+                password = _crypt.GeneratePassword();
+            }
+
             _isRunning = true;
             _token = password;
             _networkListener.Token = _token;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -8,6 +9,7 @@ namespace MultiLaunch
     public class NetworkListener
     {
         private readonly TcpListener _listener;
+        private readonly List<NetworkConnection> _networkConnections = new List<NetworkConnection>();
         private bool _isRunning;
         private Thread _connectionThread;
         private NetworkConnection _networkConnection;
@@ -42,6 +44,10 @@ namespace MultiLaunch
                 }
 
                 _networkConnection = new NetworkConnection(this, tcpClient);
+                lock (_networkConnections)
+                {
+                    _networkConnections.Add(_networkConnection);
+                }
                 _connectionThread = new Thread(_networkConnection.Start);
                 _connectionThread.Start();
             }
@@ -50,7 +56,10 @@ namespace MultiLaunch
         public void Stop()
         {
             _listener?.Stop();
-            _networkConnection?.Close();
+            lock (_networkConnections)
+            {
+                _networkConnections.ForEach(networkConnection => networkConnection.Close());
+            }
         }
 
         internal bool OnMessageReceived(string remoteEndPoint, string message)

@@ -48,14 +48,17 @@ namespace MultiLaunch
                 } while (tries < 10);
 
                 if (tries == 10)
+                {
+                    Close();
                     return;
+                }
 
                 _connected = true;
                 _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
             }
             catch (Exception)
             {
-                // ignored
+                Close();
             }
         }
 
@@ -83,6 +86,8 @@ namespace MultiLaunch
             try
             {
                 size = _networkStream.EndRead(asyncResult);
+                if (size == 1)
+                    size += _networkStream.Read(_readBuffer, 1, 1);
             }
             catch
             {
@@ -100,41 +105,48 @@ namespace MultiLaunch
                 ? BitConverter.ToInt16(_readBuffer)
                 : (short)0;
 
-            switch (constant)
+            try
             {
-                case NetworkConstants.MSG:
-                    var message = _reader.ReadString();
-                    var decode = crypt.DecryptString(message, _networkListener.Token);
-                    _writer.Write(NetworkConstants.RCV);
-                    if (_networkListener.OnMessageReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), decode))
-                    {
-                        _writer.Write(NetworkConstants.ACK);
-                    }
-                    else
-                    {
-                        _writer.Write(NetworkConstants.ERR);
-                    }
-                    _writer.Flush();
-                    break;
-                case NetworkConstants.REQ:
-                    var query = _reader.ReadString();
-                    var decoded = crypt.DecryptString(query, _networkListener.Token);
-                    if (string.IsNullOrWhiteSpace(decoded))
-                    {
-                        _writer.Write(NetworkConstants.ERR);
+                switch (constant)
+                {
+                    case NetworkConstants.MSG:
+                        var message = _reader.ReadString();
+                        var decode = crypt.DecryptString(message, _networkListener.Token);
+                        _writer.Write(NetworkConstants.RCV);
+                        if (_networkListener.OnMessageReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), decode))
+                        {
+                            _writer.Write(NetworkConstants.ACK);
+                        }
+                        else
+                        {
+                            _writer.Write(NetworkConstants.ERR);
+                        }
+                        _writer.Flush();
                         break;
-                    }
-                    _writer.Write(NetworkConstants.RCV);
-                    var result = _networkListener.OnRequestReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), decoded);
-                    _writer.Write(NetworkConstants.REQ);
-                    _writer.Write(crypt.EncryptString(result, _networkListener.Token));
-                    _writer.Flush();
-                    break;
-                default:
-                    break;
-            }
+                    case NetworkConstants.REQ:
+                        var query = _reader.ReadString();
+                        var decoded = crypt.DecryptString(query, _networkListener.Token);
+                        if (string.IsNullOrWhiteSpace(decoded))
+                        {
+                            _writer.Write(NetworkConstants.ERR);
+                            break;
+                        }
+                        _writer.Write(NetworkConstants.RCV);
+                        var result = _networkListener.OnRequestReceived(_tcpClient.Client.RemoteEndPoint?.ToString(), decoded);
+                        _writer.Write(NetworkConstants.REQ);
+                        _writer.Write(crypt.EncryptString(result, _networkListener.Token));
+                        _writer.Flush();
+                        break;
+                    default:
+                        break;
+                }
 
-            _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
+                _networkStream.BeginRead(_readBuffer, 0, _readBuffer.Length, ReadCallback, this);
+            }
+            catch (Exception)
+            {
+                Close();
+            }
         }
     }
 }

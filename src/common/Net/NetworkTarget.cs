@@ -94,6 +94,7 @@ namespace MultiLaunch
             var bWaiting = conn.AsyncWaitHandle.WaitOne(milliseconds);
             if (!bWaiting)
             {
+                tcpClient.Close();
                 throw new Exception($"Unable to connect to {ip}:{port}");
             }
             tcpClient.EndConnect(conn);
