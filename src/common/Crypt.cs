@@ -29,7 +29,7 @@ namespace MultiLaunch
 
         public string GeneratePassword()
         {
-            return ToBase36(RandonLong(RANDOM_LOW, RANDOM_HIGH));
+            return ToBase36(RandomLong(RANDOM_LOW, RANDOM_HIGH));
         }
 
         public string FixedPassword()
@@ -53,7 +53,7 @@ namespace MultiLaunch
         {
             try
             {
-                var payload = new byte[((SALT_SIZE) * 2)];
+                var payload = new byte[SALT_SIZE * 2];
                 var plainText = Encoding.UTF8.GetBytes(text);
 
                 var offset = 0;
@@ -124,16 +124,15 @@ namespace MultiLaunch
 
         private string ToBase36(long input)
         {
-            const string chars = BASE36_CHARS;
             long value = Math.Abs(input);
-            var charArray = chars.ToCharArray();
+            var charArray = BASE36_CHARS.ToCharArray();
 
             var stack = new Stack<char>();
 
             while (value != 0)
             {
-                stack.Push(charArray[value % chars.Length]);
-                value /= chars.Length;
+                stack.Push(charArray[value % BASE36_CHARS.Length]);
+                value /= BASE36_CHARS.Length;
             }
 
             return new string(stack.ToArray());
@@ -142,19 +141,18 @@ namespace MultiLaunch
         private long FromBase36(string input)
         {
             var raw = input.ToLower();
-            var chars = BASE36_CHARS;
             long result = 0;
 
             var index = 0;
             for (var i = raw.Length - 1; i >= 0; i--)
             {
-                result += chars.IndexOf(raw[i]) * (long)Math.Pow(chars.Length, index);
+                result += BASE36_CHARS.IndexOf(raw[i]) * (long)Math.Pow(BASE36_CHARS.Length, index);
                 index++;
             }
             return result;
         }
 
-        private long RandonLong(long min, long max)
+        private long RandomLong(long min, long max)
         {
             byte[] buf = new byte[8];
             RandomNumberGenerator.Fill(buf);
@@ -253,7 +251,7 @@ namespace MultiLaunch
                     aesAlg.Mode = CipherMode.CBC;
                     aesAlg.Padding = PaddingMode.PKCS7;
 
-                    // Get Initation Vector & Decode
+                    // Get Initialization Vector & Decode
                     var iv = new byte[BLOCK_SIZE];
                     Array.Copy(cipherBytes, payloadLength, iv, 0, iv.Length);
 
@@ -263,9 +261,9 @@ namespace MultiLaunch
                         {
                             using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write))
                             {
-                                using (var msEncrypt = new BinaryWriter(cs))
+                                using (var msDecrypt = new BinaryWriter(cs))
                                 {
-                                    msEncrypt.Write(cipherBytes, payloadLength + iv.Length, cipherBytes.Length - payloadLength - iv.Length - sentTag.Length);
+                                    msDecrypt.Write(cipherBytes, payloadLength + iv.Length, cipherBytes.Length - payloadLength - iv.Length - sentTag.Length);
                                 }
                             }
 
