@@ -1,4 +1,3 @@
-using MultiLaunch;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
@@ -66,7 +65,7 @@ namespace MultiLaunch
                 return false;
             }
 
-            var encryptedText = _crypt.EncryptString("Ping", Token);
+            var encryptedText = _crypt.EncryptString(NetworkConstants.REQUEST_PING, Token);
             if (!_desktopTarget.SendRequest(encryptedText, out var response))
             {
                 Dispose();
@@ -75,7 +74,7 @@ namespace MultiLaunch
 
             var decryptedResponse = _crypt.DecryptString(response, Token);
 
-            if (decryptedResponse != "I am here!")
+            if (decryptedResponse != NetworkConstants.RESPONSE_PING)
             {
                 Dispose();
                 return false;
@@ -97,13 +96,11 @@ namespace MultiLaunch
 
             try
             {
-                var connectionResult = Connect();
-                if (!connectionResult)
+                if (!Connect())
                 {
                     return NetworkConstants.SendResult.CantConnect;
                 }
-                result = _desktopTarget.SendMessage(_crypt.EncryptString(message, Token));
-                return result;
+                return _desktopTarget.SendMessage(_crypt.EncryptString(message, Token));
             }
             catch
             {
@@ -118,14 +115,14 @@ namespace MultiLaunch
             if (_desktopTarget == null)
                 return false;
 
-            var encryptedText = _crypt.EncryptString("Programs", Token);
+            var encryptedText = _crypt.EncryptString(NetworkConstants.REQUEST_PROGRAMS, Token);
 
             if (!_desktopTarget.SendRequest(encryptedText, out var response))
             {
                 if (!Connect())
                     return false;
 
-                if (!_desktopTarget.SendRequest(_crypt.EncryptString("Programs", Token), out response))
+                if (!_desktopTarget.SendRequest(_crypt.EncryptString(NetworkConstants.REQUEST_PROGRAMS, Token), out response))
                     return false;
             }
 
