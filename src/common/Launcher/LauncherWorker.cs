@@ -111,13 +111,13 @@ namespace MultiLaunch
 
         public List<(string Name, string Executable, string Args)> GetPrograms()
         {
-            var out_programs = new List<(string Name, string Executable, string Args)>();
+            var programs = new List<(string Name, string Executable, string Args)>();
             foreach (var program in _programs)
             {
-                out_programs.Add((program.Key, program.Value.Executable, program.Value.Args));
+                programs.Add((program.Key, program.Value.Executable, program.Value.Args));
             }
 
-            return out_programs;
+            return programs;
         }
 
         public bool AddProgram(string name, string executable, string args)
@@ -168,10 +168,9 @@ namespace MultiLaunch
             {
                 case NetworkConstants.REQUEST_PROGRAMS: // send programs
                     ProgramsRequested?.Invoke(this, new LauncherEventArgs(args.RemoteEndPoint, string.Empty));
-                    var programsString = JsonSerializer.Serialize(_programs.Keys);
-                    args.Message = programsString;
+                    args.Message = JsonSerializer.Serialize(_programs.Keys);
                     break;
-                case NetworkConstants.REQUEST_PING: // is you here?
+                case NetworkConstants.REQUEST_PING: // are you here?
                     PingRequested?.Invoke(this, new LauncherEventArgs(args.RemoteEndPoint, string.Empty));
                     args.Message = NetworkConstants.RESPONSE_PING;
                     break;
