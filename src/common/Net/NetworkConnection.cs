@@ -101,13 +101,13 @@ namespace MultiLaunch
                 Close();
                 return;
             }
-            var constant = size == 2
+            var messageType = size == 2
                 ? BitConverter.ToInt16(_readBuffer)
                 : (short)0;
 
             try
             {
-                switch (constant)
+                switch (messageType)
                 {
                     case NetworkConstants.MSG:
                         var message = _reader.ReadString();

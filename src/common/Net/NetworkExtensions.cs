@@ -8,9 +8,9 @@ namespace MultiLaunch
         {
             try
             {
-                var part1 = tcpClient.Client.Poll(0, SelectMode.SelectRead);
-                var part2 = (tcpClient.Client.Available == 0);
-                return !((part1 && part2));
+                var readable = tcpClient.Client.Poll(0, SelectMode.SelectRead);
+                var nothingToRead = tcpClient.Client.Available == 0;
+                return !(readable && nothingToRead);
             }
             catch
             {

@@ -90,14 +90,14 @@ namespace MultiLaunch
         {
             var tcpClient = new TcpClient();
 
-            var conn = tcpClient.BeginConnect(ip, port, null, null);
-            var bWaiting = conn.AsyncWaitHandle.WaitOne(milliseconds);
-            if (!bWaiting)
+            var asyncResult = tcpClient.BeginConnect(ip, port, null, null);
+            var connected = asyncResult.AsyncWaitHandle.WaitOne(milliseconds);
+            if (!connected)
             {
                 tcpClient.Close();
                 throw new Exception($"Unable to connect to {ip}:{port}");
             }
-            tcpClient.EndConnect(conn);
+            tcpClient.EndConnect(asyncResult);
             return tcpClient;
         }
 
